@@ -70,21 +70,20 @@ class Program
                     Path.Combine(profile, "Cookies"),
                 };
 
+                int before = totalCookies;
                 foreach (var db in cookieDbs)
                 {
                     if (!File.Exists(db)) continue;
 
                     int n = DeleteChromiumCookies(db, domain);
-                    // The counter goes up once for each database that had deletions. A profile
-                    // holding both the newer and the older database can therefore be counted
-                    // twice.
                     if (n > 0)
                     {
                         Console.WriteLine($"  - {profileName}: {n} cookie torolve");
                         totalCookies += n;
-                        profilesWithCookies++;
                     }
                 }
+                // A profile holding both the newer and the older database is counted once.
+                if (totalCookies > before) profilesWithCookies++;
 
                 // Cache mappák ürítése (ha léteznek)
                 string[] cachePaths = { "Cache", "Code Cache", Path.Combine("Service Worker", "CacheStorage") };

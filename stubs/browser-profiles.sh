@@ -31,6 +31,10 @@ chromium_caches() {
 chrome="$local_dir/Google/Chrome/User Data"
 cookie_db "$chrome/Default/Network/Cookies" cookies host_key
 chromium_caches "$chrome/Default"
+# A profile holding both the newer and the older cookie database.
+cookie_db "$chrome/Profile 2/Network/Cookies" cookies host_key
+cookie_db "$chrome/Profile 2/Cookies" cookies host_key
+chromium_caches "$chrome/Profile 2"
 # A folder with a cache but no cookie database is not a profile and is left alone.
 cache_files "$chrome/System Profile" Cache
 

@@ -65,7 +65,7 @@ public class CleanerTests : IDisposable
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(chrome, cache)));
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Local, "Mozilla", "Firefox", "Profiles", "abcd.default-release", "cache2")));
         Assert.Single(Directory.GetFiles(Path.Combine(Local, "Google", "Chrome", "User Data", "System Profile", "Cache")));
-        Assert.Contains("Kesz. 9 cookie torolve (3 profilban), 7 cache mappa uritve.", output);
+        Assert.Contains("Kesz. 15 cookie torolve (4 profilban), 10 cache mappa uritve.", output);
     }
 
     [Theory]
