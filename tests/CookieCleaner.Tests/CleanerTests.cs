@@ -8,9 +8,11 @@ public class CleanerTests : IDisposable
 {
     readonly string root = Directory.CreateTempSubdirectory("cookiecleaner-").FullName;
     string Local => Path.Combine(root, "Local");
-    string ChromeDb => Path.Combine(Local, "Google", "Chrome", "User Data", "Default", "Network", "Cookies");
+    string Roaming => Path.Combine(root, "Roaming");
+    string ChromeUserData => Path.Combine(Local, "Google", "Chrome", "User Data");
+    string ChromeDb => Path.Combine(ChromeUserData, "Default", "Network", "Cookies");
     string EdgeDb => Path.Combine(Local, "Microsoft", "Edge", "User Data", "Profile 1", "Cookies");
-    string FirefoxDb => Path.Combine(root, "Roaming", "Mozilla", "Firefox", "Profiles", "abcd.default-release", "cookies.sqlite");
+    string FirefoxDb => Path.Combine(Roaming, "Mozilla", "Firefox", "Profiles", "abcd.default-release", "cookies.sqlite");
 
     public CleanerTests()
     {
@@ -29,7 +31,7 @@ public class CleanerTests : IDisposable
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "CookieCleaner.dll"));
         foreach (var a in args) start.ArgumentList.Add(a);
         start.Environment["XDG_DATA_HOME"] = Local;
-        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(root, "Roaming");
+        start.Environment["XDG_CONFIG_HOME"] = Roaming;
         using var p = Process.Start(start)!;
         p.StandardInput.Close();
         string output = p.StandardOutput.ReadToEnd();
@@ -60,11 +62,11 @@ public class CleanerTests : IDisposable
         Assert.Equal(0, code);
         foreach (var db in new[] { ChromeDb, EdgeDb, FirefoxDb })
             Assert.Equal(Survivors, Hosts(db));
-        string chrome = Path.GetDirectoryName(Path.GetDirectoryName(ChromeDb))!;
+        string chrome = Path.Combine(ChromeUserData, "Default");
         foreach (var cache in new[] { "Cache", "Code Cache", Path.Combine("Service Worker", "CacheStorage") })
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(chrome, cache)));
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Local, "Mozilla", "Firefox", "Profiles", "abcd.default-release", "cache2")));
-        Assert.Single(Directory.GetFiles(Path.Combine(Local, "Google", "Chrome", "User Data", "System Profile", "Cache")));
+        Assert.Single(Directory.GetFiles(Path.Combine(ChromeUserData, "System Profile", "Cache")));
         Assert.Contains("Kesz. 15 cookie torolve (4 profilban), 10 cache mappa uritve.", output);
     }
 
@@ -108,7 +110,7 @@ public class CleanerTests : IDisposable
     [Fact]
     public void ReportsAFailingDatabaseAndCleansTheRest()
     {
-        string broken = Path.Combine(Local, "Google", "Chrome", "User Data", "Profile 3");
+        string broken = Path.Combine(ChromeUserData, "Profile 3");
         Directory.CreateDirectory(broken);
         File.WriteAllBytes(Path.Combine(broken, "Cookies"), Array.Empty<byte>());
 
