@@ -89,8 +89,7 @@ class Program
                 string[] cachePaths = { "Cache", "Code Cache", Path.Combine("Service Worker", "CacheStorage") };
                 foreach (var c in cachePaths)
                 {
-                    string full = Path.Combine(profile, c);
-                    if (ClearFolder(full)) cacheFolders++;
+                    if (ClearFolder(Path.Combine(profile, c))) cacheFolders++;
                 }
             }
             Console.WriteLine();
